@@ -1,7 +1,7 @@
 /*
  * Hooks the link keeper into page events at startup, after EPiServer's own initialization module
- * so DataFactory is available. If the table is missing, it is created and the method returns
- * before the move, publish and delete handlers are attached.
+ * so DataFactory is available. If the table is missing, it is created; then the move, publish and
+ * delete handlers are attached.
  */
 using System.Configuration;
 using EPiServer;
@@ -30,7 +30,6 @@ namespace Dorvatix.PermanentLinkKeeper
 			if (!RedirectDbHelper.RedirectTableExists(connectionString))
 			{
 				RedirectDbHelper.CreateRedirectTable(connectionString);
-				return;
 			}
 
 			DataFactory.Instance.MovingPage += PermanentLinkKeeper.Page_Moving;
