@@ -1,0 +1,59 @@
+<%@ WebHandler Language="C#" Class="Edit" %>
+// Stands in for the CMS's edit mode: each action goes through DataFactory, so the page events
+// fire. Answers with the page's friendly URL in the given language, or with an error.
+//   action=publish&parent=P&segment=S[&lang=L]  a new page under P
+//   action=publish&id=N&segment=S[&lang=L]      a new language branch, or a new URL segment
+//   action=move&id=N&parent=P, action=wastebasket&id=N, action=delete&id=N
+using System;
+using System.Text;
+using System.Web;
+using EPiServer;
+using EPiServer.Core;
+
+public class Edit : IHttpHandler
+{
+	public bool IsReusable { get { return true; } }
+
+	public void ProcessRequest(HttpContext context)
+	{
+		var query = context.Request.QueryString;
+		var factory = DataFactory.Instance;
+		string language = query["lang"] ?? "en";
+		context.Response.ContentType = "text/plain";
+		try
+		{
+			var page = new PageReference(int.Parse(query["id"] ?? "0"));
+			if (!PageReference.IsNullOrEmpty(page) && factory.GetPage(page) == null) throw new ArgumentException("unknown page " + page.ID);
+			switch (query["action"])
+			{
+				case "publish":
+					if (string.IsNullOrEmpty(query["segment"])) throw new ArgumentException("segment missing");
+					var data = PageReference.IsNullOrEmpty(page) ? new PageData { ParentLink = new PageReference(int.Parse(query["parent"])) } : factory.GetPage(page);
+					data.LanguageBranch = language;
+					data.URLSegment = query["segment"];
+					page = factory.Publish(data);
+					break;
+				case "move":
+					factory.Move(page, new PageReference(int.Parse(query["parent"])));
+					break;
+				case "wastebasket":
+					factory.Move(page, PageReference.WasteBasket);
+					break;
+				case "delete":
+					factory.Delete(page);
+					context.Response.Write("deleted " + page.ID);
+					return;
+				default:
+					throw new ArgumentException("unknown action");
+			}
+			var url = new UrlBuilder(factory.GetPage(page, new LanguageSelector(language)).LinkURL);
+			Global.UrlRewriteProvider.ConvertToExternal(url, page, Encoding.UTF8);
+			context.Response.Write(page.ID + " " + url);
+		}
+		catch (Exception e)
+		{
+			context.Response.StatusCode = 400;
+			context.Response.Write("error: " + e.Message);
+		}
+	}
+}
