@@ -1,9 +1,7 @@
 <%@ WebHandler Language="C#" Class="Edit" %>
-// Stands in for the CMS's edit mode: each action goes through DataFactory, so the page events
-// fire. Answers with the page's friendly URL in the given language, or with an error.
-//   action=publish&parent=P&segment=S[&lang=L]  a new page under P
-//   action=publish&id=N&segment=S[&lang=L]      a new language branch, or a new URL segment
-//   action=move&id=N&parent=P, action=wastebasket&id=N, action=delete&id=N
+// Stands in for the CMS's edit mode, through DataFactory so that the page events fire; answers
+// with the page's id and friendly URL in lang, or an error. Actions: publish (a new page under
+// parent, or a new branch or segment of id), move (id under parent), wastebasket, delete.
 using System;
 using System.Text;
 using System.Web;

@@ -29,8 +29,7 @@
 		return page;
 	}
 
-	// The CMS's URL rewriting: a friendly URL of a page is served by its template. It runs after
-	// the plug-in's module.
+	// The CMS's URL rewriting, after the plug-in's module: a page's friendly URL is served by its template.
 	void Application_BeginRequest(object sender, EventArgs e)
 	{
 		var url = new UrlBuilder(Request.Path);

@@ -1,7 +1,6 @@
 /*
- * Stand-in for xsp4 (Debian's xsp4 4.2 fails to load on Mono 6.8, as it asks Mono.Security for
- * types that it no longer has): a small HTTP listener on loopback that hands each request to
- * ASP.NET itself, Mono's System.Web, for the site folder given. Not a web server beyond that.
+ * Stand-in for xsp4, which fails to load on Mono 6.8: an HTTP listener on loopback that hands each
+ * request to ASP.NET itself, Mono's System.Web, for the site folder given.
  * Usage: mono AspNetHost.exe PORT SITE_FOLDER
  */
 using System;
@@ -50,9 +49,7 @@ public class AspNetHost : MarshalByRefObject
 
 		public override string GetHttpVerbName() { return context.Request.HttpMethod; }
 		public override string GetUriPath() { return context.Request.Url.AbsolutePath; }
-		public override string GetRawUrl() { return context.Request.RawUrl; }
 		public override string GetKnownRequestHeader(int index) { return context.Request.Headers[GetKnownRequestHeaderName(index)]; }
-		public override string GetUnknownRequestHeader(string name) { return context.Request.Headers[name]; }
 		public override void SendKnownResponseHeader(int index, string value) { SendUnknownResponseHeader(GetKnownResponseHeaderName(index), value); }
 		public override void FlushResponse(bool finalFlush) { context.Response.OutputStream.Flush(); }
 		public override void EndOfRequest() { context.Response.Close(); }

@@ -1,8 +1,8 @@
 /*
  * Stand-in for SQL Server, not the real server: listens on 127.0.0.1 on the port given as the first
  * argument, speaks just enough TDS 7.4 for SqlClient (pre-login without encryption, any login, SQL
- * batches and sp_executesql calls) and runs each statement on one SQLite database, in memory or in
- * the file given as the second argument. Only the T-SQL that the plug-in sends is translated.
+ * batches and sp_executesql calls) and runs each statement on one SQLite database in memory.
+ * Only the T-SQL that the plug-in sends is translated.
  */
 using System;
 using System.Collections.Generic;
@@ -23,7 +23,7 @@ namespace SqlServerStandIn
 
         public static void Main(string[] args)
         {
-            database = new SqliteConnection("Data Source=" + (args.Length > 1 ? args[1] : ":memory:"));
+            database = new SqliteConnection("Data Source=:memory:");
             database.Open();
             var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
             listener.Start();
