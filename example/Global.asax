@@ -4,8 +4,7 @@
 <%@ Import Namespace="EPiServer.Core" %>
 <%@ Import Namespace="EPiServer.Framework.Configuration" %>
 <script runat="server">
-	// Does the host's part at start: settings, host mapping, a small page tree in two languages,
-	// then the plug-in's Initializer, as the CMS's start calls it.
+	// The host's part at start: settings, host mapping, pages in two languages, then Initializer.
 	void Application_Start(object sender, EventArgs e)
 	{
 		Settings.Instance.UrlRewriteExtension = ".aspx";
@@ -29,7 +28,7 @@
 		return page;
 	}
 
-	// The CMS's URL rewriting, after the plug-in's module: a page's friendly URL is served by its template.
+	// The CMS's URL rewriting, after the plug-in's module.
 	void Application_BeginRequest(object sender, EventArgs e)
 	{
 		var url = new UrlBuilder(Request.Path);

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Dorvatix.PermanentLinkKeeper.Tests
 {
-	/// <summary>J1-J5 through the example site, as the CMS's start and its editors use it.</summary>
+	/// <summary>J1-J5 through the example site.</summary>
 	public class SiteTests : IClassFixture<Site>
 	{
 		private readonly Site site;
@@ -89,7 +89,7 @@ namespace Dorvatix.PermanentLinkKeeper.Tests
 		}
 	}
 
-	/// <summary>J6-J7 through src/'s own calls.</summary>
+	/// <summary>J6-J7 in this process.</summary>
 	public class HelperTests
 	{
 		[Fact]
