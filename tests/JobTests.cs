@@ -19,7 +19,6 @@ namespace Dorvatix.PermanentLinkKeeper.Tests
 		public SiteTests(Site site)
 		{
 			this.site = site;
-			site.Get("/Edit.ashx");
 		}
 
 		[Fact]

@@ -79,6 +79,7 @@ namespace Dorvatix.PermanentLinkKeeper.Tests
 			}
 			host = Start("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AspNetHost.exe") + " " + port + " " + site);
 			host.StandardOutput.ReadLine();
+			Get("/Edit.ashx");
 		}
 
 		/// <summary>Status and, for a 301, Location of a GET, else its body.</summary>
