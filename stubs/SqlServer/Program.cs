@@ -51,7 +51,6 @@ namespace SqlServerStandIn
                         else if (type == 0x10) Send(stream, LoginReply());
                         else if (type == 0x01) Send(stream, Run(Encoding.Unicode.GetString(message, SkipHeaders(message), message.Length - SkipHeaders(message)), new List<SqliteParameter>(), false));
                         else if (type == 0x03) Send(stream, RunRpc(message));
-                        else if (type == 0x06) Send(stream, Done(0xFD, 0x0020, 0));
                     }
                 }
                 catch (IOException)
@@ -191,20 +190,9 @@ namespace SqlServerStandIn
             byte type = r.ReadByte();
             if (type == 0xE7 || type == 0xEF)
             {
-                ushort maxLength = r.ReadUInt16();
-                r.ReadBytes(5);
-                if (maxLength != 0xFFFF)
-                {
-                    ushort length = r.ReadUInt16();
-                    return length == 0xFFFF ? null : Encoding.Unicode.GetString(r.ReadBytes(length));
-                }
-                if (r.ReadUInt64() == ulong.MaxValue) return null;
-                var text = new MemoryStream();
-                for (int chunk = r.ReadInt32(); chunk > 0; chunk = r.ReadInt32())
-                {
-                    text.Write(r.ReadBytes(chunk));
-                }
-                return Encoding.Unicode.GetString(text.ToArray());
+                r.ReadBytes(7);
+                ushort length = r.ReadUInt16();
+                return length == 0xFFFF ? null : Encoding.Unicode.GetString(r.ReadBytes(length));
             }
             r.ReadByte();
             byte size = r.ReadByte();
@@ -301,14 +289,9 @@ namespace SqlServerStandIn
                 {
                     if (isInt[i])
                     {
-                        if (row[i] is DBNull) w.Write((byte)0);
-                        else
-                        {
-                            w.Write((byte)4);
-                            w.Write(Convert.ToInt32(row[i]));
-                        }
+                        w.Write((byte)4);
+                        w.Write(Convert.ToInt32(row[i]));
                     }
-                    else if (row[i] is DBNull) w.Write((ushort)0xFFFF);
                     else
                     {
                         byte[] text = Encoding.Unicode.GetBytes(Convert.ToString(row[i]));
