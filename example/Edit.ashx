@@ -21,7 +21,7 @@ public class Edit : IHttpHandler
 		try
 		{
 			var page = new PageReference(int.Parse(query["id"] ?? "0"));
-			if (!PageReference.IsNullOrEmpty(page) && factory.GetPage(page) == null) throw new ArgumentException("unknown page " + page.ID);
+			if (!PageReference.IsNullOrEmpty(page)) factory.GetPage(page); // throws for an unknown page
 			switch (query["action"])
 			{
 				case "publish":

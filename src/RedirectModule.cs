@@ -131,7 +131,14 @@ namespace Dorvatix.PermanentLinkKeeper
                 language = hostMapping.Language;
             }
 
-            page = DataFactory.Instance.GetPage(new PageReference(pageId), LanguageSelector.Fallback(language, false));
+            try
+            {
+                page = DataFactory.Instance.GetPage(new PageReference(pageId), LanguageSelector.Fallback(language, false));
+            }
+            catch (PageNotFoundException)
+            {
+                return null;
+            }
 
 		    if (page != null)
 		    {

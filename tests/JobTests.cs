@@ -74,6 +74,8 @@ namespace Dorvatix.PermanentLinkKeeper.Tests
 			int page = site.Edit("publish&parent=1&segment=old.aspx");
 			site.Edit("publish&id=" + page + "&segment=new.aspx");
 			Assert.Equal(301, site.Get("/en/old.aspx").Item1);
+			site.Rows(page, "UPDATE dbo.tblDorvatixPermanentLinkKeeper SET PageId = -PageId WHERE PageId = @id");
+			Assert.Equal(404, site.Get("/en/old.aspx").Item1);
 		}
 
 		[Fact]

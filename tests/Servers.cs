@@ -22,11 +22,11 @@ namespace Dorvatix.PermanentLinkKeeper.Tests
 			process.StandardOutput.ReadLine();
 		}
 
-		public int Rows(int pageId)
+		public int Rows(int pageId, string sql = "SELECT COUNT(*) FROM dbo.tblDorvatixPermanentLinkKeeper WHERE PageId = @id")
 		{
 			using (var connection = new SqlConnection(ConnectionString))
 			{
-				var command = new SqlCommand("SELECT COUNT(*) FROM dbo.tblDorvatixPermanentLinkKeeper WHERE PageId = @id", connection);
+				var command = new SqlCommand(sql, connection);
 				command.Parameters.AddWithValue("@id", pageId);
 				connection.Open();
 				return Convert.ToInt32(command.ExecuteScalar());

@@ -71,6 +71,10 @@ namespace EPiServer.Core
 	{
 	}
 
+	public class PageNotFoundException : Exception
+	{
+	}
+
 	public interface ILanguageSelector
 	{
 		string Language { get; }
@@ -152,13 +156,13 @@ namespace EPiServer
 		public PageData GetPage(PageReference pageLink)
 		{
 			List<PageData> branches;
-			return pages.TryGetValue(pageLink.ID, out branches) ? Copy(branches[0]) : null;
+			return pages.TryGetValue(pageLink.ID, out branches) ? Copy(branches[0]) : throw new PageNotFoundException();
 		}
 
 		public PageData GetPage(PageReference pageLink, ILanguageSelector selector)
 		{
 			List<PageData> branches;
-			return pages.TryGetValue(pageLink.ID, out branches) ? Copy(branches.FirstOrDefault(p => p.LanguageBranch == selector.Language)) : null;
+			return pages.TryGetValue(pageLink.ID, out branches) ? Copy(branches.FirstOrDefault(p => p.LanguageBranch == selector.Language)) : throw new PageNotFoundException();
 		}
 
 		public PageDataCollection GetLanguageBranches(PageReference pageLink)
