@@ -161,8 +161,8 @@ namespace Dorvatix.PermanentLinkKeeper
             // The relative path is returned when absolute is false, the URL is already absolute or
             // there is no request. With site host "mydomain.ca/fr-CA", the prefix is "/fr-CA" and
             // "/fr-CA/about/" becomes "/about/". A host without "/" strips the prefix only when
-            // the path starts with "/" plus the language; otherwise the prefix stays empty and the
-            // path is unchanged.
+            // the path starts with "/" plus the language and "/"; otherwise the prefix stays
+            // empty and the path is unchanged.
             if (!absolute || url.Uri.IsAbsoluteUri || (HttpContext.Current == null))
             {
                 string externalUrl = url.Path;
@@ -176,7 +176,7 @@ namespace Dorvatix.PermanentLinkKeeper
                         // will match mydomain.ca/fr-CA and mydomain.ca/f2
                         hostWithoutLanguage = host.Substring(host.IndexOf("/"));
                     }
-                    else if (externalUrl.StartsWith("/" + pageData.LanguageBranch))
+                    else if (externalUrl.StartsWith("/" + pageData.LanguageBranch + "/"))
                     {
                         hostWithoutLanguage = "/" + pageData.LanguageBranch;
                     }
