@@ -19,11 +19,13 @@ namespace Dorvatix.PermanentLinkKeeper
 			// OBJECT_ID with type 'U' finds only a user table; the query returns the text 'true'
 			// or 'false', which Boolean.Parse turns into the result.
 			SqlCommand sqlCommand = new SqlCommand("IF OBJECT_ID('dbo.tblDorvatixPermanentLinkKeeper', 'U') IS NOT NULL SELECT 'true' ELSE SELECT 'false'");
-			sqlCommand.Connection = new SqlConnection(connectionString);
-			sqlCommand.Connection.Open();
-			object result = sqlCommand.ExecuteScalar();
-			sqlCommand.Connection.Close();
-			return Boolean.Parse((string)result);
+			using (sqlCommand.Connection = new SqlConnection(connectionString))
+			{
+				sqlCommand.Connection.Open();
+				object result = sqlCommand.ExecuteScalar();
+				sqlCommand.Connection.Close();
+				return Boolean.Parse((string)result);
+			}
 		}
 
         public static void CreateRedirectTable(string connectionString)
@@ -34,10 +36,12 @@ namespace Dorvatix.PermanentLinkKeeper
 			SqlCommand sqlCommand = new SqlCommand("CREATE TABLE dbo.tblDorvatixPermanentLinkKeeper(\r\n\t                                                            [OldUrl] [nvarchar](400) NOT NULL,\r\n\t                                                            [LanguageBranch] [nvarchar](15) NOT NULL,\r\n\t                                                            [PageId] [int] NOT NULL,\r\n\t                                                            [Logged] [datetime] NOT NULL,\r\n                                                             CONSTRAINT [PK_dbo.tblDorvatixPermanentLinkKeeper] PRIMARY KEY CLUSTERED \r\n\t                                                            (\r\n\t\t                                                            [OldUrl] ASC,\r\n\t\t                                                            [LanguageBranch] ASC,\r\n\t\t                                                            [PageId] ASC\r\n\t                                                            )\r\n                                                            )");
 			try
 			{
-				sqlCommand.Connection = new SqlConnection(connectionString);
-				sqlCommand.Connection.Open();
-				sqlCommand.ExecuteScalar();
-				sqlCommand.Connection.Close();
+				using (sqlCommand.Connection = new SqlConnection(connectionString))
+				{
+					sqlCommand.Connection.Open();
+					sqlCommand.ExecuteScalar();
+					sqlCommand.Connection.Close();
+				}
 			}
 			catch (SqlException ex)
 			{

@@ -105,15 +105,16 @@ namespace Dorvatix.PermanentLinkKeeper
 		    // used.
 		    SqlCommand sqlCommand = new SqlCommand("SELECT PageId, LanguageBranch FROM dbo.tblDorvatixPermanentLinkKeeper where lower(OldUrl) = lower(@path)");
 			sqlCommand.Parameters.AddWithValue("@path", path);
-			sqlCommand.Connection = new SqlConnection(connectionString);
-			sqlCommand.Connection.Open();
-
 			DataTable dataTable = new DataTable();
-			using (SqlDataAdapter sqlDataAdapter = new SqlDataAdapter(sqlCommand))
+			using (sqlCommand.Connection = new SqlConnection(connectionString))
 			{
-				sqlDataAdapter.Fill(dataTable);
+				sqlCommand.Connection.Open();
+				using (SqlDataAdapter sqlDataAdapter = new SqlDataAdapter(sqlCommand))
+				{
+					sqlDataAdapter.Fill(dataTable);
+				}
+				sqlCommand.Connection.Close();
 			}
-			sqlCommand.Connection.Close();
 
             PageData page = null;
 
