@@ -83,7 +83,7 @@ namespace Dorvatix.PermanentLinkKeeper
                 changedPages.Add(page);
             }
 
-            string sql = string.Format("INSERT INTO {0}(OldUrl, PageId, LanguageBranch, Logged) values(@oldUrl, @pageId, @languageBranch, @logged);", "dbo.tblDorvatixPermanentLinkKeeper");
+            string sql = string.Format("INSERT INTO {0}(OldUrl, PageId, LanguageBranch, Logged) values(@oldUrl, @pageId, @languageBranch, @logged);", Constants.tableName);
 
             SqlCommand sqlCommand = new SqlCommand(sql);
             sqlCommand.Connection = new SqlConnection(ConfigurationManager.ConnectionStrings[Settings.Instance.ConnectionStringName].ConnectionString);
@@ -191,8 +191,7 @@ namespace Dorvatix.PermanentLinkKeeper
             HttpRequest request = HttpContext.Current.Request;
             var fullUrl = request.Url.ToString();
             var currentDomain = fullUrl.Substring(0, fullUrl.IndexOf(request.Url.LocalPath));
-            return Regex.Replace(currentDomain, ":443", string.Empty) + url
-                .ToString();
+            return Regex.Replace(currentDomain, ":443", string.Empty) + url.ToString();
         }
 	}
 }
