@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Dorvatix.PermanentLinkKeeper.Tests
 {
-	/// <summary>J1-J5 through the example site.</summary>
+	/// <summary>Start, move, publish, delete and redirect through the example site.</summary>
 	public class SiteTests : IClassFixture<Site>
 	{
 		private readonly Site site;
@@ -90,7 +90,7 @@ namespace Dorvatix.PermanentLinkKeeper.Tests
 		}
 	}
 
-	/// <summary>J6-J7 in this process.</summary>
+	/// <summary>Table helper and host mapping in this process.</summary>
 	public class HelperTests
 	{
 		[Fact]
